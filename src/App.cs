@@ -1,0 +1,18 @@
+namespace HzClientSample {
+    public class App : System.Windows.Application {
+      [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+      [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
+      public void InitializeComponent() {
+            StartupUri = new System.Uri("MainWindow.xaml", System.UriKind.Relative);
+      }
+
+      [System.STAThreadAttribute()]
+      [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+      [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
+      public static void Main() {
+          HzClientSample.App app = new HzClientSample.App();
+          app.InitializeComponent();
+          app.Run();
+      }
+    }
+}
