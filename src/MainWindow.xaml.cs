@@ -151,6 +151,7 @@ namespace HzClientSample {
                     listenPortNo = DEFAULT_RECEIVE_PORT;
                 }
                 this._cltTcpComm.ReceivePort = listenPortNo;
+                this._cltTcpComm.ReceivedDataDecryptionKey = this.txtDecryptionKey.Text.Trim();
 
                 //auth
                 this._cltTcpComm.ReceiveAckTimeOut = 40000;
