@@ -217,7 +217,8 @@ namespace HzClientSample {
 
                 this.SendSpeechData(this.txtSpeech.Text.Trim());
 
-            } catch (Exception) {
+            } catch (Exception e1) {
+                this.txtNotify.Text += e1.Message + "\r\n";
                 this.btnSendData.IsEnabled = true;
             }
         }
@@ -252,6 +253,7 @@ namespace HzClientSample {
                     do {
                         this._rdr = XmlReader.Create(url);
                         this._feed = SyndicationFeed.Load(this._rdr);
+                        this._rdr.Close();
 
                         rss = this._feed.Title.Text + "\r\n";
                         foreach (SyndicationItem item in this._feed.Items) {
@@ -266,6 +268,7 @@ namespace HzClientSample {
                         this.Dispatcher.Invoke(new Action(() => {
                             this.txtSpeech.Text = rss;
                             this.btnSendRssData.IsEnabled = false;
+                            this.SetServerInfo();
                             this.SendSpeechData(rss);
                         }));
 
